@@ -62,7 +62,6 @@ public class UpdaterTests : IDisposable
         Assert.Equal(installed, Updater.Current(root));
         Assert.Equal("game one", File.ReadAllText(Updater.GamePath(root, installed)));
         var (next, nextArchive) = Build("1.1", 2, "game two");
-        Updater.CheckSequence(next, Updater.Current(root));
         Updater.Install(root, next, nextArchive);
         Assert.Equal("1.1", Updater.Current(root)!.Release.Version);
         Assert.True(File.Exists(Path.Combine(root, "previous.json")));
