@@ -3,9 +3,10 @@ using Xunit;
 
 namespace LLHTester.Tests;
 
-public class InvitationStoreTests
+public class InvitationStoreTests : IDisposable
 {
     readonly string folder = Path.Combine(Path.GetTempPath(), "llh-" + Guid.NewGuid().ToString("N"));
+    public void Dispose() { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
     string Connections => Path.Combine(folder, "Connections");
 
     string InvitationFile(string name, string serverId = "0123456789abcdef0123456789abcdef")

@@ -136,16 +136,16 @@ public class UpdaterTests : IDisposable
     public async Task Download_writes_only_capped_https_answers()
     {
         Directory.CreateDirectory(Folder);
+        Fixture ThreeBytes() => new Fixture(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent([1, 2, 3]) });
         var saved = Path.Combine(Folder, "ok");
-        await Updater.Download("https://example.test/a", saved, 10, CancellationToken.None, null,
-           new Fixture(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent([1, 2, 3]) }));
+        await Updater.Download("https://example.test/a", saved, 10, CancellationToken.None, null, ThreeBytes());
         Assert.Equal([1, 2, 3], File.ReadAllBytes(saved));
         var redirect = new HttpResponseMessage(HttpStatusCode.Found);
         redirect.Headers.Location = new Uri("http://example.test/b");
         await Assert.ThrowsAsync<InvalidDataException>(() => Updater.Download("https://example.test/a", Path.Combine(Folder, "plain"), 10,
            CancellationToken.None, null, new Fixture(_ => redirect)));
         await Assert.ThrowsAsync<InvalidDataException>(() => Updater.Download("https://example.test/a", Path.Combine(Folder, "big"), 2,
-           CancellationToken.None, null, new Fixture(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent([1, 2, 3]) })));
+           CancellationToken.None, null, ThreeBytes()));
     }
 }
 
