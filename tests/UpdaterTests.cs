@@ -161,8 +161,8 @@ public class SelfUpdaterTests : IDisposable
         var sha = Updater.Hash(downloaded);
         var manifest = JsonSerializer.SerializeToUtf8Bytes(new LauncherRelease(1, SelfUpdater.Sequence + 1, "https://example.test/LLHTester.exe", sha, 12));
         var release = SelfUpdater.Authenticate(manifest, UpdaterTests.Sign(manifest), UpdaterTests.PublicKey);
-        SelfUpdater.CheckSequence(release, null!);
-        Assert.Throws<InvalidDataException>(() => SelfUpdater.CheckSequence(release with { Sequence = SelfUpdater.Sequence - 1 }, null!));
+        SelfUpdater.CheckSequence(release, null);
+        Assert.Throws<InvalidDataException>(() => SelfUpdater.CheckSequence(release with { Sequence = SelfUpdater.Sequence - 1 }, null));
         Assert.Throws<InvalidDataException>(() => SelfUpdater.CheckSequence(release with { Bytes = 13 }, release));
         var root = Path.Combine(files.Folder, "LauncherReleases");
         var path = SelfUpdater.Install(root, release, downloaded);

@@ -1,6 +1,4 @@
-using System.Security.AccessControl;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -58,7 +56,7 @@ public static class SelfUpdater
         return release;
     }
 
-    public static void CheckSequence(LauncherRelease release, LauncherRelease previous)
+    public static void CheckSequence(LauncherRelease release, LauncherRelease? previous)
     {
         // Releases below this build's own sequence are refused even without a receipt, which
         // blocks rollback to an older launcher.
@@ -77,8 +75,7 @@ public static class SelfUpdater
     {
         Updater.NoLinks(root);
         Directory.CreateDirectory(root);
-        var fields = new FileInfo(downloaded);
-        Require(fields.Length == release.Bytes &&
+        Require(new FileInfo(downloaded).Length == release.Bytes &&
            Updater.Hash(downloaded).Equals(release.SHA256, StringComparison.OrdinalIgnoreCase),
            "Downloaded launcher is corrupt.");
         // The folder name joins sequence and lowercase hash, for example "2026102102-<64 hex
@@ -114,7 +111,7 @@ public static class SelfUpdater
            "Installed launcher needs a verified repair.");
     }
 
-    public static async Task<string> Prepare(string root, string currentExe,
+    public static async Task<string?> Prepare(string root, string currentExe,
        string publicKey, CancellationToken token, Action<string> status)
     {
         // The lock keeps concurrent launchers from sharing the receipt and install folders.
@@ -143,7 +140,7 @@ public static class SelfUpdater
                 // release is re-verified with the same key instead of being trusted from disk.
                 previous = Authenticate(Convert.FromBase64String(signed.Metadata), signed.Signature, publicKey);
             }
-            CheckSequence(release, previous!);
+            CheckSequence(release, previous);
             string? path = null;
             if (!Updater.Hash(currentExe).Equals(release.SHA256, StringComparison.OrdinalIgnoreCase))
             {
@@ -188,7 +185,7 @@ public static class SelfUpdater
                 File.Move(pending, receipt, overwrite: true);
             }
             finally { if (File.Exists(pending)) File.Delete(pending); }
-            return path!;
+            return path;
         }
         finally
         {
