@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace LLHTester;
 /// <summary>
@@ -13,7 +14,7 @@ public static partial class InvitationStore{
     static Invitation Read(string path){
         if(new FileInfo(path).Length>65536)throw new InvalidDataException("Invitation file is too large.");
         var invitation=JsonSerializer.Deserialize<Invitation>(File.ReadAllBytes(path))??throw new InvalidDataException("Invalid invitation.");
-        static bool Hex(string? value)=>System.Text.RegularExpressions.Regex.IsMatch(value??"",@"^[a-f0-9]{32}\z");
+        static bool Hex(string? value)=>Regex.IsMatch(value??"",@"^[a-f0-9]{32}\z");
         if(invitation.Schema!=1||!Hex(invitation.ServerId)||!Hex(invitation.InviteId)||string.IsNullOrEmpty(invitation.Release)||string.IsNullOrEmpty(invitation.PlayerId)||string.IsNullOrEmpty(invitation.KeyHex)||string.IsNullOrEmpty(invitation.Endpoint))throw new InvalidDataException("Invalid invitation.");
         return invitation;
     }

@@ -1,4 +1,4 @@
-using System.Diagnostics;using System.Text;using System.Text.Json;using System.Text.RegularExpressions;
+using System.Text.RegularExpressions;
 namespace LLHTester;
 static class Program{[STAThread]static void Main(string[] args){
     Application.SetHighDpiMode(HighDpiMode.DpiUnawareGdiScaled);Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);

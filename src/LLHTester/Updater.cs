@@ -1,4 +1,4 @@
-using System.Diagnostics;using System.IO.Compression;using System.Net.Http;using System.Security.Cryptography;using System.Text;using System.Text.Json;using System.Text.RegularExpressions;
+using System.IO.Compression;using System.Net.Http;using System.Security.Cryptography;using System.Text.Json;using System.Text.RegularExpressions;
 
 namespace LLHTester
 {
