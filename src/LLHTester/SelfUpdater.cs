@@ -123,8 +123,8 @@ public static class SelfUpdater
             status("Checking for a verified launcher update…");
             var manifest = Path.Combine(stage, "launcher.json");
             var signature = manifest + ".sig";
-            await Updater.Download(ManifestUrl, manifest, 64 * 1024, token, null, null);
-            await Updater.Download(ManifestUrl + ".sig", signature, 8192, token, null, null);
+            await Updater.Download(ManifestUrl, manifest, 64 * 1024, token);
+            await Updater.Download(ManifestUrl + ".sig", signature, 8192, token);
             var bytes = await File.ReadAllBytesAsync(manifest, token);
             var encoded = await File.ReadAllTextAsync(signature, token);
             var release = Authenticate(bytes, encoded, publicKey);
@@ -161,7 +161,7 @@ public static class SelfUpdater
                     if (File.Exists(candidate))
                         File.Move(candidate, candidate + ".corrupt-" + Guid.NewGuid().ToString("N"));
                     var download = Path.Combine(stage, "LLHTester.exe");
-                    await Updater.Download(release.Url, download, release.Bytes, token, status, null);
+                    await Updater.Download(release.Url, download, release.Bytes, token, status);
                     path = Install(root, release, download);
                 }
                 Verify(path, release);
